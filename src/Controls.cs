@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Drawing.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -633,6 +634,202 @@ namespace BridaTec.Launcher
             // The sprite image belongs to the caller; only the timer is owned here.
             if (disposing) _repeat.Dispose();
             base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>Title-bar readout of the game server: a coloured dot and one word or two.</summary>
+    internal sealed class ServerStatusView : Control
+    {
+        private ServerStatus _status = ServerStatus.Unreachable;
+        private bool _shown;
+
+        public ServerStatusView()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
+                     ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+            BackColor = Theme.Window;
+            Font = Theme.Regular(9f);
+        }
+
+        public void Show(ServerStatus status)
+        {
+            _status = status;
+            _shown = true;
+            Invalidate();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.Clear(BackColor);
+            // Nothing is claimed before the first answer arrives.
+            if (!_shown) return;
+            Color color;
+            string text;
+            if (!_status.Reachable) { color = Theme.Error; text = "Update server unreachable"; }
+            else if (_status.State == ServerState.Up) { color = Theme.Success; text = "Server online"; }
+            else if (_status.State == ServerState.Down) { color = Theme.Error; text = "Server offline"; }
+            else { color = Theme.MutedText; text = "Server status unknown"; }
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (SolidBrush dot = new SolidBrush(color))
+                g.FillEllipse(dot, 2, (Height - 8) / 2, 8, 8);
+            TextRenderer.DrawText(g, text, Font, new Rectangle(16, 0, Width - 16, Height), color,
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+        }
+    }
+
+    /// <summary>
+    /// Flat progress bar on the track colour, filled with a dark-to-light gradient, with a
+    /// caption on the left and a short readout (percent, speed) on the right.
+    /// </summary>
+    internal sealed class ProgressStrip : Control
+    {
+        private readonly Color _dark;
+        private readonly Color _light;
+        private double _fraction;
+        private string _rightText = "";
+
+        public ProgressStrip(Color dark, Color light)
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
+                     ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+            _dark = dark;
+            _light = light;
+            BackColor = Theme.Track;
+            ForeColor = Theme.Text;
+            Font = Theme.Regular(9f);
+        }
+
+        /// <summary>The fraction is clamped to 0..1.</summary>
+        public void SetProgress(double fraction, string text, string rightText)
+        {
+            _fraction = Math.Max(0, Math.Min(1, fraction));
+            Text = text ?? "";
+            _rightText = rightText ?? "";
+            Invalidate();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.Clear(Theme.Track);
+            int filled = (int)Math.Round((Width - 2) * _fraction);
+            if (filled > 0)
+            {
+                Rectangle bar = new Rectangle(1, 1, filled, Height - 2);
+                using (LinearGradientBrush fill = new LinearGradientBrush(
+                           new Rectangle(1, 1, Width - 2, Height - 2), _dark, _light, LinearGradientMode.Horizontal))
+                    g.FillRectangle(fill, bar);
+            }
+            using (Pen border = new Pen(Theme.GoldDark))
+                g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
+            // The readout keeps its room; a long caption is cut short instead.
+            int right = _rightText.Length == 0 ? 0 : TextRenderer.MeasureText(_rightText, Font).Width + 8;
+            TextRenderer.DrawText(g, Text, Font, new Rectangle(8, 0, Width - 16 - right, Height), ForeColor,
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(g, _rightText, Font, new Rectangle(Width - 8 - right, 0, right, Height), Theme.Heading,
+                TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        }
+    }
+
+    /// <summary>
+    /// One status line under the login button. A secret part (the account name) can be
+    /// drawn blurred between a plain prefix and suffix, so a stream or screenshot does not
+    /// give it away.
+    /// </summary>
+    internal sealed class LoginStatusLine : Control
+    {
+        private string _prefix = "";
+        private string _suffix = "";
+        private Bitmap _secret;
+        private int _secretWidth;
+        private Color _color = Theme.MutedText;
+
+        public LoginStatusLine()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
+                     ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw |
+                     ControlStyles.SupportsTransparentBackColor, true);
+            BackColor = Color.Transparent;
+        }
+
+        public void ShowMessage(string text, Color color)
+        {
+            Show(text, null, "", color);
+        }
+
+        public void ShowWithSecret(string prefix, string secret, string suffix, Color color)
+        {
+            Show(prefix, secret, suffix, color);
+        }
+
+        private void Show(string prefix, string secret, string suffix, Color color)
+        {
+            _prefix = prefix ?? "";
+            _suffix = suffix ?? "";
+            _color = color;
+            // The blurred image is rendered once here, not on every paint.
+            _secret?.Dispose();
+            _secret = null;
+            _secretWidth = 0;
+            if (!string.IsNullOrEmpty(secret))
+            {
+                _secretWidth = BlurText.Measure(secret, Font);
+                _secret = BlurText.Render(secret, Font, color, new Size(_secretWidth, Height));
+            }
+            Text = _prefix + (secret ?? "") + _suffix;
+            Invalidate();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+            using (SolidBrush brush = new SolidBrush(_color))
+            {
+                // Same layout and centring as BlurText, so the three parts share a baseline.
+                float x = 0;
+                float top = (Height - g.MeasureString(_prefix + "Ag", Font, PointF.Empty, BlurText.Layout).Height) / 2f;
+                g.DrawString(_prefix, Font, brush, x, top, BlurText.Layout);
+                x += g.MeasureString(_prefix, Font, PointF.Empty, BlurText.Layout).Width;
+                if (_secret != null)
+                {
+                    g.DrawImage(_secret, x, 0, _secret.Width, _secret.Height);
+                    x += _secretWidth;
+                }
+                g.DrawString(_suffix, Font, brush, x, top, BlurText.Layout);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _secret?.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// The round logo that overlaps the window's top-right corner. It reaches past the
+    /// borderless window, so it is a borderless form of its own, owned by the launcher.
+    /// </summary>
+    internal sealed class LogoOverlay : Form
+    {
+        public LogoOverlay(Bitmap logo, Size size)
+        {
+            FormBorderStyle = FormBorderStyle.None;
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.Manual;
+            Size = size;
+            BackgroundImage = logo;
+            BackgroundImageLayout = ImageLayout.Zoom;
+            // The window colour is keyed out, so only the logo itself shows.
+            BackColor = Theme.Window;
+            TransparencyKey = Theme.Window;
+        }
+
+        public void MoveTo(Point location)
+        {
+            Location = location;
         }
     }
 }

@@ -11,14 +11,14 @@ namespace BridaTec.Launcher
 {
     internal sealed class LauncherForm : Form
     {
-        static readonly Uri UpdateServer = new Uri("http://203.0.113.10:28080/");
+        internal static readonly Uri UpdateServer = new Uri("http://203.0.113.10:28080/");
         const int LogoSize = 170;
 
         readonly Uri _updateServer;
         readonly ClientEditOptions _clientEdit;
         readonly string _gameDir = AppDomain.CurrentDomain.BaseDirectory;
         readonly SavedLogin _savedLogin;
-        readonly AccountClient _accounts = new AccountClient(UpdateServer);
+        readonly AccountClient _accounts;
         readonly StartupWarmSession _warmer = new StartupWarmSession();
         LogoOverlay _logo;
         Manifest _manifest;
@@ -52,6 +52,7 @@ namespace BridaTec.Launcher
         {
             _clientEdit = clientEdit ?? new ClientEditOptions();
             _updateServer = _clientEdit.UpdateServerUri ?? UpdateServer;
+            _accounts = new AccountClient(_updateServer);
             _savedLogin = new SavedLogin(_gameDir);
             _region = new RegionSetting(_gameDir);
             _region.Load();
@@ -307,7 +308,7 @@ namespace BridaTec.Launcher
                 using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) })
                 {
                     string cacheBuster = DateTime.UtcNow.Ticks.ToString();
-                    using (var answer = await http.GetAsync(new Uri(UpdateServer, "status.json?t=" + cacheBuster)))
+                    using (var answer = await http.GetAsync(new Uri(_updateServer, "status.json?t=" + cacheBuster)))
                     {
                         answer.EnsureSuccessStatusCode();
                         string body = await answer.Content.ReadAsStringAsync();
@@ -326,7 +327,7 @@ namespace BridaTec.Launcher
             if (_busy) return;
             if (_clientEdit.SkipLiveUpdate)
             {
-                _manifest = new Manifest { AuthServer = UpdateServer.Host };
+                _manifest = new Manifest { AuthServer = _updateServer.Host };
                 _filesStrip.SetProgress(1, "Client Edit test mode — local staged files kept.", "TEST");
                 _bytesStrip.SetProgress(1, string.Format("Preview site: {0}", _clientEdit.SiteBaseUri), "");
                 _upToDate = true;
@@ -617,7 +618,7 @@ namespace BridaTec.Launcher
                 using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) })
                 {
                     string cacheBuster = DateTime.UtcNow.Ticks.ToString();
-                    string text = await http.GetStringAsync(new Uri(UpdateServer, "patch-notes.txt?t=" + cacheBuster));
+                    string text = await http.GetStringAsync(new Uri(_updateServer, "patch-notes.txt?t=" + cacheBuster));
                     ShowPatchNotes(text);
                 }
             }

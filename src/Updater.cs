@@ -69,7 +69,7 @@ namespace BridaTec.Launcher
         /// </summary>
         public async Task<bool> UpdateSelfAsync(ManifestFile launcher, string relaunchArgs = null)
         {
-            string self = Process.GetCurrentProcess().MainModule.FileName;
+            string self = System.Reflection.Assembly.GetEntryAssembly().Location;
             // The .old a previous build left behind cannot be removed while it still ran,
             // so clear it as soon as it is no longer the one running.
             DeleteQuietly(self + ".old");
