@@ -1,0 +1,147 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace BridaTec.Launcher.Tests
+{
+    /// <summary>The window's own handlers, called as its buttons call them. The window keeps
+    /// its settings in its own folder, which for a test is the test's output folder.</summary>
+    public class LauncherFormTests
+    {
+        private static readonly string GameDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        private static object Call(LauncherForm form, string method, params object[] args)
+        {
+            return typeof(LauncherForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
+                .Invoke(form, args);
+        }
+
+        private static T Field<T>(LauncherForm form, string name)
+        {
+            return (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        /// <summary>The window's awaits continue on its own thread, so its messages are
+        /// pumped here as the program's message loop would.</summary>
+        private static void Await(object task)
+        {
+            while (!((Task)task).IsCompleted) Application.DoEvents();
+            ((Task)task).GetAwaiter().GetResult();
+        }
+
+        private static LauncherForm NewForm(Uri server)
+        {
+            return new LauncherForm(ClientEditOptions.Parse(new[] { "--update-url", server.ToString(), "--no-client-edit" }));
+        }
+
+        [Fact]
+        public void WindowBuildsWithItsImages()
+        {
+            using (LauncherForm form = NewForm(new Uri("http://127.0.0.1:9/")))
+            using (var logo = (Bitmap)Call(null, "LoadImage", "logo.png"))
+            {
+                Assert.Equal("BridaTec — Client Edit Test", form.Text);
+                Assert.Equal(new Size(780, 420), form.ClientSize);
+                Assert.NotNull(logo);
+            }
+        }
+
+        [Fact]
+        public void PatchNotesShowDatesInBoldAmberAndDashesAsBullets()
+        {
+            using (LauncherForm form = NewForm(new Uri("http://127.0.0.1:9/")))
+            {
+                Call(form, "ShowPatchNotes", "2026-12-01\r\n- Faster start\n");
+                RichTextBox notes = Field<RichTextBox>(form, "_notes");
+                Assert.StartsWith("2026-12-01\n•  Faster start\n", notes.Text);
+                notes.Select(0, 4);
+                Assert.True(notes.SelectionFont.Bold);
+                Assert.Equal(Theme.Amber.ToArgb(), notes.SelectionColor.ToArgb());
+                notes.Select(14, 6);
+                Assert.False(notes.SelectionFont.Bold);
+            }
+        }
+
+        [Fact]
+        public void RegionChoiceIsSavedAndShownAndAFailedSaveIsReported()
+        {
+            string saved = Path.Combine(GameDir, "launcher.region");
+            try
+            {
+                using (LauncherForm form = NewForm(new Uri("http://127.0.0.1:9/")))
+                {
+                    Call(form, "ChooseRegion", PlayRegion.LatinAmerica);
+                    Assert.Equal("Region: LatAm  ▾", Field<Button>(form, "_regionButton").Text);
+                    var region = new RegionSetting(GameDir);
+                    region.Load();
+                    Assert.Equal(PlayRegion.LatinAmerica, region.Current);
+
+                    File.Delete(saved);
+                    Directory.CreateDirectory(saved);
+                    Call(form, "ChooseRegion", PlayRegion.Europe);
+                    Assert.StartsWith("Could not save the region: ", Field<ProgressStrip>(form, "_bytesStrip").Text);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(saved)) Directory.Delete(saved);
+                File.Delete(saved);
+            }
+        }
+
+        [Fact]
+        public void LoginShowsCodesForFailuresAndRemembersOnlyWhenAsked()
+        {
+            string saved = Path.Combine(GameDir, "launcher.login");
+            using (var server = new TestServer(request =>
+            {
+                string form = new StreamReader(request.InputStream).ReadToEnd();
+                if (form == "username=alice&password=secret") return TestServer.Text("{\"ok\":true,\"ticket\":\"t-1\"}");
+                if (form.StartsWith("username=bob&")) return TestServer.Text("{\"ok\":false,\"error\":\"This account is suspended.\"}");
+                return TestServer.Text("{\"ok\":false,\"error\":\"Incorrect username or password.\"}");
+            }))
+            using (LauncherForm form = NewForm(server.BaseUri))
+            {
+                try
+                {
+                    LoginStatusLine status = Field<LoginStatusLine>(form, "_loginStatus");
+                    TextBox user = Field<GoldInput>(form, "_username").Box, password = Field<GoldInput>(form, "_password").Box;
+                    CheckBox remember = Field<CheckBox>(form, "_remember");
+
+                    Await(Call(form, "LogInAsync"));
+                    Assert.Equal("Enter your username and password.", status.Text);
+
+                    user.Text = "bob";
+                    password.Text = "secret";
+                    Await(Call(form, "LogInAsync"));
+                    Assert.Equal("S4R-2005: This account is suspended.", status.Text);
+                    user.Text = "alice";
+                    password.Text = "wrong";
+                    Await(Call(form, "LogInAsync"));
+                    Assert.Equal("S4R-2003: Incorrect username or password.", status.Text);
+
+                    password.Text = "secret";
+                    remember.Checked = true;
+                    Await(Call(form, "LogInAsync"));
+                    Assert.Equal("Logged in as alice.", status.Text);
+                    var login = new SavedLogin(GameDir);
+                    login.Load();
+                    Assert.Equal("alice", login.Username);
+                    Assert.Equal("secret", login.Password);
+
+                    remember.Checked = false;
+                    Await(Call(form, "LogInAsync"));
+                    Assert.False(File.Exists(saved));
+                }
+                finally
+                {
+                    File.Delete(saved);
+                }
+            }
+        }
+    }
+}
