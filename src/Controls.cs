@@ -725,10 +725,20 @@ namespace BridaTec.Launcher
                 g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
             // The readout keeps its room; a long caption is cut short instead.
             int right = _rightText.Length == 0 ? 0 : TextRenderer.MeasureText(_rightText, Font).Width + 8;
-            TextRenderer.DrawText(g, Text, Font, new Rectangle(8, 0, Width - 16 - right, Height), ForeColor,
+            DrawShadowed(g, Text, new Rectangle(8, 0, Width - 16 - right, Height), ForeColor,
                 TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(g, _rightText, Font, new Rectangle(Width - 8 - right, 0, right, Height), Theme.Heading,
+            DrawShadowed(g, _rightText, new Rectangle(Width - 8 - right, 0, right, Height), ForeColor,
                 TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+        }
+
+        /// <summary>A dark shadow one pixel right and down keeps the text legible over the light
+        /// end of the fill.</summary>
+        private void DrawShadowed(Graphics g, string text, Rectangle bounds, Color color, TextFormatFlags flags)
+        {
+            bounds.Offset(1, 1);
+            TextRenderer.DrawText(g, text, Font, bounds, Color.FromArgb(10, 6, 2), flags);
+            bounds.Offset(-1, -1);
+            TextRenderer.DrawText(g, text, Font, bounds, color, flags);
         }
     }
 
