@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -25,12 +27,37 @@ namespace BridaTec.Launcher.Tests
             return (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        /// <summary>The window's awaits continue on its own thread, so its messages are
-        /// pumped here as the program's message loop would.</summary>
-        private static void Await(object task)
+        /// <summary>The message loop a handler of the window runs under: its awaits continue on
+        /// the window's thread. (Mono's WindowsFormsSynchronizationContext posts to the first
+        /// thread that used Windows Forms, which for a test may be gone.)</summary>
+        private sealed class MessageLoop : SynchronizationContext
         {
-            while (!((Task)task).IsCompleted) Application.DoEvents();
-            ((Task)task).GetAwaiter().GetResult();
+            public readonly BlockingCollection<Tuple<SendOrPostCallback, object>> Posted =
+                new BlockingCollection<Tuple<SendOrPostCallback, object>>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                Posted.Add(Tuple.Create(callback, state));
+            }
+        }
+
+        private static void Await(Func<object> handler)
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            var loop = new MessageLoop();
+            SynchronizationContext.SetSynchronizationContext(loop);
+            try
+            {
+                var task = (Task)handler();
+                Tuple<SendOrPostCallback, object> posted;
+                while (!task.IsCompleted)
+                    if (loop.Posted.TryTake(out posted, 10)) posted.Item1(posted.Item2);
+                task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
         }
 
         private static LauncherForm NewForm(Uri server)
@@ -112,21 +139,21 @@ namespace BridaTec.Launcher.Tests
                     TextBox user = Field<GoldInput>(form, "_username").Box, password = Field<GoldInput>(form, "_password").Box;
                     CheckBox remember = Field<CheckBox>(form, "_remember");
 
-                    Await(Call(form, "LogInAsync"));
+                    Await(() => Call(form, "LogInAsync"));
                     Assert.Equal("Enter your username and password.", status.Text);
 
                     user.Text = "bob";
                     password.Text = "secret";
-                    Await(Call(form, "LogInAsync"));
+                    Await(() => Call(form, "LogInAsync"));
                     Assert.Equal("S4R-2005: This account is suspended.", status.Text);
                     user.Text = "alice";
                     password.Text = "wrong";
-                    Await(Call(form, "LogInAsync"));
+                    Await(() => Call(form, "LogInAsync"));
                     Assert.Equal("S4R-2003: Incorrect username or password.", status.Text);
 
                     password.Text = "secret";
                     remember.Checked = true;
-                    Await(Call(form, "LogInAsync"));
+                    Await(() => Call(form, "LogInAsync"));
                     Assert.Equal("Logged in as alice.", status.Text);
                     var login = new SavedLogin(GameDir);
                     login.Load();
@@ -134,7 +161,7 @@ namespace BridaTec.Launcher.Tests
                     Assert.Equal("secret", login.Password);
 
                     remember.Checked = false;
-                    Await(Call(form, "LogInAsync"));
+                    Await(() => Call(form, "LogInAsync"));
                     Assert.False(File.Exists(saved));
                 }
                 finally
