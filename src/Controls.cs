@@ -765,15 +765,15 @@ namespace BridaTec.Launcher
 
         public void ShowMessage(string text, Color color)
         {
-            Show(text, null, "", color);
+            Display(text, null, "", color);
         }
 
         public void ShowWithSecret(string prefix, string secret, string suffix, Color color)
         {
-            Show(prefix, secret, suffix, color);
+            Display(prefix, secret, suffix, color);
         }
 
-        private void Show(string prefix, string secret, string suffix, Color color)
+        private void Display(string prefix, string secret, string suffix, Color color)
         {
             _prefix = prefix ?? "";
             _suffix = suffix ?? "";
