@@ -80,9 +80,11 @@ namespace BridaTec.Launcher.Tests
         [Fact]
         public void PatchNotesShowDatesInBoldAmberAndDashesAsBullets()
         {
-            using (LauncherForm form = NewForm(new Uri("http://127.0.0.1:9/")))
+            using (var server = new TestServer(request =>
+                request.Url.AbsolutePath == "/patch-notes.txt" ? TestServer.Text("2026-12-01\r\n- Faster start\n") : null))
+            using (LauncherForm form = NewForm(server.BaseUri))
             {
-                Call(form, "ShowPatchNotes", "2026-12-01\r\n- Faster start\n");
+                Await(() => Call(form, "LoadPatchNotesAsync"));
                 RichTextBox notes = Field<RichTextBox>(form, "_notes");
                 Assert.StartsWith("2026-12-01\n•  Faster start\n", notes.Text);
                 notes.Select(0, 4);
