@@ -18,7 +18,7 @@ build=$root/src/bin/Debug/net48
 dotnet build "$root/src/BridaTec.Launcher.csproj" -nologo -v quiet
 mkdir -p "$run/game"
 cp "$build/BridaTec.Launcher.exe" "$build/BridaTec.Launcher.exe.config" "$run/game/"
-gcc -shared -fPIC -O2 -o "$run/game/libuser32.so" "$here/winapi.c"
+gcc -shared -fPIC -O2 $(pkg-config --cflags mono-2) -o "$run/game/libuser32.so" "$here/winapi.c"
 cp "$run/game/libuser32.so" "$run/game/libiphlpapi.so"
 
 # The server serves a copy, with the game client and this launcher build among its game files.

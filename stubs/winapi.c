@@ -7,8 +7,14 @@
  * GetExtendedTcpTable does the real work from /proc/net/tcp and /proc/<pid>/fd:
  * a row count, then rows of state, local address, local port, remote address,
  * remote port, owning pid (TCP_TABLE_OWNER_PID_ALL), addresses and ports in
- * network byte order. ReleaseCapture and SendMessage return without effect:
- * there is no window manager to call here.
+ * network byte order. ReleaseCapture returns without effect.
+ *
+ * SendMessage does what Windows does for the messages the launcher sends, on Mono's own
+ * controls, through the embedding API of the Mono runtime that loaded this library (its
+ * symbols come from the mono executable): EM_GETSCROLLPOS and EM_SETSCROLLPOS read and set
+ * the vertical scroll bar inside Mono's TextBoxBase; WM_NCLBUTTONDOWN with HTCAPTION moves
+ * the window with the pointer until the button is released. Other messages return 0. The
+ * caller is managed code, so its thread is attached already, in the domain it runs in.
  */
 #include <arpa/inet.h>
 #include <dirent.h>
@@ -17,8 +23,15 @@
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
+#include <mono/metadata/class.h>
+#include <mono/metadata/image.h>
+#include <mono/metadata/object.h>
 
 #define ERROR_INSUFFICIENT_BUFFER 122
+#define EM_GETSCROLLPOS 1245
+#define EM_SETSCROLLPOS 1246
+#define WM_NCLBUTTONDOWN 0xA1
+#define HTCAPTION 2
 
 typedef struct {
     uint32_t state, local_addr, local_port, remote_addr, remote_port, pid;
@@ -26,10 +39,69 @@ typedef struct {
 
 int ReleaseCapture(void) { return 1; }
 
+typedef struct { int32_t x, y; } point;
+
+static MonoClass *forms_class(const char *name)
+{
+    return mono_class_from_name(mono_image_loaded("System.Windows.Forms"), "System.Windows.Forms", name);
+}
+
+/* A property of target, or a static one when target is NULL; values arrive boxed. */
+static void *get(MonoObject *target, MonoClass *class, const char *property)
+{
+    MonoObject *value = mono_property_get_value(
+        mono_class_get_property_from_name(class, property), target, NULL, NULL);
+    return mono_object_unbox(value);
+}
+
+static void set(MonoObject *target, MonoClass *class, const char *property, void *value)
+{
+    void *args[] = { value };
+    mono_property_set_value(mono_class_get_property_from_name(class, property), target, args, NULL);
+}
+
+/* Moves the window with the pointer until the mouse button is released. */
+static void drag(MonoObject *window, MonoClass *control)
+{
+    MonoMethod *do_events = mono_class_get_method_from_name(forms_class("Application"), "DoEvents", 0);
+    point start = *(point *)get(window, control, "Location");
+    point pressed = *(point *)get(NULL, control, "MousePosition");
+    for (;;) {
+        mono_runtime_invoke(do_events, NULL, NULL, NULL);
+        if (*(int32_t *)get(NULL, control, "MouseButtons") == 0) break;
+        point now = *(point *)get(NULL, control, "MousePosition");
+        point location = { start.x + now.x - pressed.x, start.y + now.y - pressed.y };
+        set(window, control, "Location", &location);
+        usleep(10000);
+    }
+}
+
 intptr_t SendMessage(void *window, int message, intptr_t wparam, intptr_t lparam)
 {
-    (void)window; (void)message; (void)wparam; (void)lparam;
-    return 0;
+    int scroll = message == EM_GETSCROLLPOS || message == EM_SETSCROLLPOS;
+    if (!scroll && !(message == WM_NCLBUTTONDOWN && wparam == HTCAPTION)) return 0;
+    MonoClass *control = forms_class("Control");
+    void *args[] = { &window };
+    MonoObject *target = mono_runtime_invoke(
+        mono_class_get_method_from_name(control, "FromHandle", 1), NULL, args, NULL);
+    if (target == NULL) return 0;
+    if (!scroll) {
+        drag(target, control);
+        return 0;
+    }
+    MonoObject *bar = NULL;
+    MonoClass *bar_class = forms_class("ScrollBar");
+    mono_field_get_value(target, mono_class_get_field_from_name(forms_class("TextBoxBase"), "vscroll"), &bar);
+    point *position = (point *)lparam;
+    if (message == EM_GETSCROLLPOS) {
+        position->x = 0;
+        position->y = *(int32_t *)get(bar, bar_class, "Value");
+    } else {
+        int32_t maximum = *(int32_t *)get(bar, bar_class, "Maximum");
+        int32_t value = position->y < 0 ? 0 : position->y > maximum ? maximum : position->y;
+        set(bar, bar_class, "Value", &value);
+    }
+    return 1;
 }
 
 /* Linux tcp_states (1 = ESTABLISHED ... 11 = CLOSING) to MIB_TCP_STATE values. */

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -92,6 +93,42 @@ namespace BridaTec.Launcher.Tests
                 Assert.Equal(Theme.Amber.ToArgb(), notes.SelectionColor.ToArgb());
                 notes.Select(14, 6);
                 Assert.False(notes.SelectionFont.Bold);
+            }
+        }
+
+        private static void Mouse(GoldScrollBar bar, string handler, int y)
+        {
+            typeof(GoldScrollBar).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, y, 0) });
+        }
+
+        [Fact]
+        public void GoldScrollBarScrollsLongNotesByStepsUpToTheEndAndHidesWhenTheyFit()
+        {
+            using (LauncherForm form = NewForm(new Uri("http://127.0.0.1:9/")))
+            {
+                form.Show();
+                RichTextBox notes = Field<RichTextBox>(form, "_notes");
+                GoldScrollBar bar = notes.Parent.Controls.OfType<GoldScrollBar>().Single();
+                Call(form, "ShowPatchNotes", string.Concat(Enumerable.Range(1, 30).Select(day => $"2026-11-{day:00}\n- Fix {day}\n\n")));
+                Assert.True(bar.Visible);
+
+                int top = notes.GetPositionFromCharIndex(0).Y;
+                Mouse(bar, "OnMouseDown", bar.Height - 2); // the down arrow
+                Mouse(bar, "OnMouseUp", bar.Height - 2);
+                Assert.Equal(top - 40, notes.GetPositionFromCharIndex(0).Y);
+
+                Mouse(bar, "OnMouseDown", 30); // the thumb, dragged far below the bar
+                Mouse(bar, "OnMouseMove", 5000);
+                Mouse(bar, "OnMouseUp", 5000);
+                int end = notes.GetPositionFromCharIndex(0).Y;
+                Assert.InRange(notes.GetPositionFromCharIndex(notes.TextLength - 1).Y, 0, notes.ClientSize.Height);
+                Mouse(bar, "OnMouseDown", bar.Height - 2);
+                Mouse(bar, "OnMouseUp", bar.Height - 2);
+                Assert.Equal(end, notes.GetPositionFromCharIndex(0).Y);
+
+                Call(form, "ShowPatchNotes", "2026-12-01\n- Faster start\n");
+                Assert.False(bar.Visible);
             }
         }
 
