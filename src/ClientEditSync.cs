@@ -693,6 +693,10 @@ namespace BridaTec.Launcher
                 outLines.Add("lobbyb=" + lobbyB);
                 wrote = true;
             }
+            if (inClientEdit)
+            {
+                FlushClientEdit();
+            }
             // No [console] section existed, so a new one holding only lobbyb is appended at the
             // end.
             if (!wrote)
@@ -701,11 +705,7 @@ namespace BridaTec.Launcher
                 outLines.Add("lobbyb=" + lobbyB);
             }
 
-            if (inClientEdit)
-            {
-                FlushClientEdit();
-            }
-            else if (wroteClientEdit.Count == 0)
+            if (wroteClientEdit.Count == 0)
             {
                 outLines.Add("");
                 outLines.Add("[clientedit]");

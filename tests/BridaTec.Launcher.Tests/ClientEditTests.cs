@@ -54,6 +54,11 @@ namespace BridaTec.Launcher.Tests
                 Assert.Contains("[clientedit]", ini);
                 Assert.Equal("blue", ClientEditSync.PeekLocalDownloadTheme(dir.Path));
                 Assert.Contains("source=site", File.ReadAllText(dir.File(ClientEditSync.LogFileName)));
+
+                // A [clientedit] that ends the file gets its missing keys before [console] is added.
+                dir.File("BridaTec.ini", "[clientedit]\ntheme=blue\n");
+                await sync.ApplyChoiceAsync(choice);
+                Assert.Equal("classic", ClientEditSync.ReadIniClientEdit(dir.File("BridaTec.ini"))["lobbyframe"]);
             }
         }
 
