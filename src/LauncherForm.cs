@@ -530,6 +530,7 @@ namespace BridaTec.Launcher
 
         async Task StartGameAsync()
         {
+            _busy = true;
             _start.Enabled = false;
             _settings.Enabled = false;
             try
@@ -607,6 +608,7 @@ namespace BridaTec.Launcher
             }
             finally
             {
+                _busy = false;
                 RefreshButtons();
             }
         }
@@ -680,9 +682,11 @@ namespace BridaTec.Launcher
 
         static Bitmap LoadImage(string name)
         {
+            // The copy owns its pixels: a Bitmap read from a stream needs the stream for its life.
             using (Stream s = typeof(LauncherForm).Assembly
                 .GetManifestResourceStream("BridaTec.Launcher." + name))
-                return new Bitmap(s);
+            using (var image = new Bitmap(s))
+                return new Bitmap(image);
         }
 
         [DllImport("user32.dll")] static extern bool ReleaseCapture();

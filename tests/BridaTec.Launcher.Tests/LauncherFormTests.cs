@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -26,6 +27,11 @@ namespace BridaTec.Launcher.Tests
         private static T Field<T>(LauncherForm form, string name)
         {
             return (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        private static void Set(LauncherForm form, string name, object value)
+        {
+            typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, value);
         }
 
         /// <summary>The message loop a handler of the window runs under: its awaits continue on
@@ -207,6 +213,37 @@ namespace BridaTec.Launcher.Tests
                 {
                     File.Delete(saved);
                 }
+            }
+        }
+
+        [Fact]
+        public void StartKeepsStartAndTheSettingsOffUntilTheLaunchIsOver()
+        {
+            bool? buttonsOnDuringLaunch = null;
+            int logins = 0;
+            GoldButton start = null, settings = null;
+            using (var dir = new TempDir())
+            using (var server = new TestServer(request =>
+            {
+                if (request.Url.AbsolutePath != "/api/login") return null; // no site choice: the saved one
+                if (++logins == 1) return TestServer.Text("{\"ok\":true,\"ticket\":\"t-1\"}");
+                buttonsOnDuringLaunch = start.Enabled || settings.Enabled; // the ticket for the launch
+                return TestServer.Text("{\"ok\":false,\"error\":\"Login timed out.\"}");
+            }))
+            using (var form = new LauncherForm(ClientEditOptions.Parse(new[] { "--update-url", server.BaseUri.ToString(), "--client-edit-url", server.BaseUri.ToString() })))
+            {
+                start = Field<GoldButton>(form, "_start");
+                settings = Field<GoldButton>(form, "_settings");
+                Set(form, "_gameDir", dir.Path);
+                Set(form, "_manifest", new Manifest { Files = new List<ManifestFile>() });
+                Set(form, "_upToDate", true);
+                Set(form, "_loggedInUser", "alice");
+                Set(form, "_loggedInPassword", "secret");
+
+                Await(() => Call(form, "StartGameAsync"));
+                Assert.Equal("S4R-2002: Login timed out.", Field<LoginStatusLine>(form, "_loginStatus").Text);
+                Assert.False(buttonsOnDuringLaunch);
+                Assert.True(start.Enabled);
             }
         }
     }
