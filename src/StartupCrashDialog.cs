@@ -66,7 +66,8 @@ namespace BridaTec.Launcher
                 using (Stream s = asm.GetManifestResourceStream("BridaTec.Launcher.start-error.png"))
                 {
                     if (s != null)
-                        _hexSprite = Image.FromStream(s);
+                        using (Image image = Image.FromStream(s))
+                            _hexSprite = new Bitmap(image);
                 }
             }
             catch { /* fall back to GDI drawing */ }
