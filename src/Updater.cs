@@ -288,7 +288,7 @@ namespace BridaTec.Launcher
                 root += Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException(file.P + " lies outside the game folder.");
-            return path;
+            return Path.GetFullPath(path);
         }
 
         /// <summary>

@@ -83,6 +83,20 @@ namespace BridaTec.Launcher.Tests
                 File.WriteAllText(dir.File("S4Client.exe"), "CLIENT");
                 Assert.Equal(1, (await updater.SyncAsync(manifest, "blue", null)).DownloadedFiles);
                 Assert.Equal("client", File.ReadAllText(dir.File("S4Client.exe")));
+
+                // An empty game folder is the current one.
+                File.Delete(dir.File("S4Client.exe"));
+                string current = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = dir.Path;
+                try
+                {
+                    Assert.Equal(1, (await new Updater(server.BaseUri, "").SyncAsync(manifest, "blue", null)).DownloadedFiles);
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = current;
+                }
+                Assert.Equal("client", File.ReadAllText(dir.File("S4Client.exe")));
             }
         }
 
