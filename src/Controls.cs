@@ -49,6 +49,7 @@ namespace BridaTec.Launcher
                 g.SetClip(path);
                 DrawHexPattern(g);
                 g.Clip = saved;
+                saved.Dispose();
                 using (Pen border = new Pen(Theme.Gold, 1.5f))
                     g.DrawPath(border, path);
             }

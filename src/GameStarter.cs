@@ -41,8 +41,8 @@ namespace BridaTec.Launcher
             start.EnvironmentVariables["BRIDATEC_USER"] = username;
             start.EnvironmentVariables["BRIDATEC_TICKET"] = ticket;
 
-            Process client = Process.Start(start);
             IPAddress server = IPAddress.Parse(authServer);
+            Process client = Process.Start(start);
             try
             {
                 // The join wait gets its own 45 s budget, which starts only after login succeeded.
@@ -56,6 +56,11 @@ namespace BridaTec.Launcher
             }
             catch (StartupCrashException)
             {
+                // A time-out leaves the client running: it is closed before the card is shown.
+                if (!client.HasExited)
+                {
+                    client.Kill();
+                }
                 throw;
             }
             catch

@@ -219,7 +219,7 @@ namespace BridaTec.Launcher
             if (alreadyDone || cachedNext >= files.Count || Volatile.Read(ref _bytesRead) >= _maxBytes)
             {
                 await AnimateVisualFillAsync(0, _minVisualFillMs, progress, cancellationToken).ConfigureAwait(false);
-                summary.WarmedFiles = files.Count;
+                summary.WarmedFiles = cachedNext;
                 summary.BytesRead = Volatile.Read(ref _bytesRead);
                 summary.ForegroundMs = fgClock.Elapsed.TotalMilliseconds;
                 summary.TotalElapsedMs = summary.ForegroundMs;
@@ -230,12 +230,16 @@ namespace BridaTec.Launcher
             // without reading the rest. On a miss, the probed files are read again by the workers.
             if (cachedNext == 0 && TryProbeWarmCache(files, cancellationToken, out var probeBytes))
             {
-                Interlocked.Add(ref _bytesRead, probeBytes);
                 lock (_gate)
                 {
-                    _nextIndex = files.Count;
-                    _completed = true;
-                    _warmShortCircuited = true;
+                    // A reset during the probe keeps its fresh state.
+                    if (_generation == gen)
+                    {
+                        Interlocked.Add(ref _bytesRead, probeBytes);
+                        _nextIndex = files.Count;
+                        _completed = true;
+                        _warmShortCircuited = true;
+                    }
                 }
                 summary.WarmCacheShortCircuit = true;
                 summary.WarmedFiles = files.Count;
