@@ -46,8 +46,8 @@ namespace BridaTec.Launcher
             Func<string, byte[], long> reader = null,
             Func<string, bool?> seekPenaltyDetector = null,
             TimeSpan? maxTime = null,
-            long maxBytes = 1610612736L,
-            int minVisualFillMs = 320,
+            long maxBytes = StartupWarmer.MaxBytes,
+            int minVisualFillMs = StartupWarmer.MinVisualFillMs,
             int? processorCount = null)
         {
             _reader = reader ?? StartupWarmer.ReadFileSequential;
@@ -257,7 +257,6 @@ namespace BridaTec.Launcher
 
             var workers = StartupWarmer.ChooseWorkerCount(hasSeekPenalty, _processorCount, background: false);
             summary.WorkersUsed = workers;
-            var fgStartFiles = cachedNext;
 
             var fg = await Task.Run(() => RunWorkers(files, workers, background: false, gen, visualBase, progress, cancellationToken), cancellationToken).ConfigureAwait(false);
 
@@ -275,7 +274,7 @@ namespace BridaTec.Launcher
             }
 
             summary.DownshiftedForSlowDisk = fg.downshifted;
-            summary.ForegroundFiles = Math.Max(0, snapNext - fgStartFiles);
+            summary.ForegroundFiles = Math.Max(0, snapNext - cachedNext);
             summary.WarmedFiles = snapNext;
             summary.BytesRead = Volatile.Read(ref _bytesRead);
 
@@ -304,8 +303,7 @@ namespace BridaTec.Launcher
             // to warm.
             try { files = StartupWarmer.Files(gameDir); }
             catch (Exception) { files = new List<string>(); }
-            var pen = _seekPenaltyDetector(gameDir);
-            return (files, pen);
+            return (files, _seekPenaltyDetector(gameDir));
         }
 
         private void ApplyPlanLocked(string gameDir, List<string> files, bool? hasSeekPenalty)
@@ -405,8 +403,7 @@ namespace BridaTec.Launcher
             // The probe needs exactly three regions; any other layout means no short-circuit.
             if (slices.Length != 3) return false;
 
-            const int probeBufferSize = 2 * 1024 * 1024;
-            var buffer = new byte[probeBufferSize];
+            var buffer = new byte[StartupWarmer.BufferSize];
             var samples = new WarmRegionSample[3];
 
             for (int s = 0; s < 3; s++)
@@ -466,7 +463,7 @@ namespace BridaTec.Launcher
                 if (progress == null) return;
                 var elapsed = clock.ElapsedMilliseconds;
                 var prev = Interlocked.Read(ref lastReportMs);
-                if (elapsed - prev < 33) return;
+                if (elapsed - prev < StartupWarmer.ProgressThrottleMs) return;
                 // Only the thread that wins this exchange reports in each window, so progress
                 // updates arrive at most about 30 times a second.
                 if (Interlocked.CompareExchange(ref lastReportMs, elapsed, prev) != prev) return;
@@ -489,7 +486,7 @@ namespace BridaTec.Launcher
                 var lowIo = background && StartupWarmer.TryBeginLowIoPriority();
                 try
                 {
-                    var buffer = new byte[2 * 1024 * 1024];
+                    var buffer = new byte[StartupWarmer.BufferSize];
                     while (!ct.IsCancellationRequested && clock.Elapsed < _maxTime)
                     {
                         if (Volatile.Read(ref _generation) != gen) return;
