@@ -69,7 +69,7 @@ namespace BridaTec.Launcher
                 {
                     // Columns step left from the right edge and rows step down from the top.
                     PointF c = new PointF(corner.X - i * dx,
-                                          corner.Y + j * dy + (i % 2) * (float)(dy / 2));
+                                          corner.Y + j * dy + (i % 2) * (dy / 2));
                     double r = Math.Sqrt(Math.Pow(corner.X - c.X, 2) + Math.Pow(c.Y - corner.Y, 2));
                     // A hex centred 115px from the corner gets strength 0.5, so alpha 60 out of
                     // 120.
@@ -134,7 +134,7 @@ namespace BridaTec.Launcher
         };
 
         /// <summary>Shows the blurred text over the text box while idle.</summary>
-        private readonly System.Windows.Forms.PictureBox _cover = new System.Windows.Forms.PictureBox
+        private readonly PictureBox _cover = new PictureBox
         {
             BackColor = Theme.Input,
             Visible = false,
