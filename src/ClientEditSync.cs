@@ -595,7 +595,7 @@ namespace BridaTec.Launcher
             };
             // A group that is "new" but resolved to a theme other than the chosen one (for
             // example a gold fallback) gets its actual theme pinned in a per-group _theme key.
-            (string group, string style, string actual)[] rememberedIntent = new[]
+            (string key, string style, string actual)[] rememberedIntent = new[]
             {
                 ("character_theme", cfg.Character, cfg.CharacterTheme),
                 ("inventoryshop_theme", cfg.InventoryShop, cfg.InventoryShopTheme),
@@ -607,18 +607,18 @@ namespace BridaTec.Launcher
             // theme=blue with popups resolved to gold writes popups_theme=gold, and a classic
             // group never gets a pin. Every _theme key is owned, so a pin from an earlier run that
             // is no longer needed is removed below.
-            foreach ((string group, string style, string actual) in rememberedIntent)
+            foreach ((string key, string style, string actual) in rememberedIntent)
             {
-                owned.Add(group);
+                owned.Add(key);
                 if (style == "new" && !string.Equals(actual, cfg.Theme, StringComparison.OrdinalIgnoreCase))
                 {
-                    desired[group] = actual;
+                    desired[key] = actual;
                 }
             }
             List<string> outLines = new List<string>(lines.Count + 12);
             bool inConsole = false;
             bool inClientEdit = false;
-            bool wrote = false;
+            bool wroteLobbyB = false;
             HashSet<string> wroteClientEdit = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             string[] writeOrder = new string[] { "character", "inventoryshop", "popups", "lobbyframe", "theme",
@@ -645,10 +645,10 @@ namespace BridaTec.Launcher
                     // A new header closes the previous section. A [console] without a lobbyb line
                     // gets one here, and a [clientedit] gets any desired keys it still lacks, in
                     // writeOrder.
-                    if (inConsole && !wrote)
+                    if (inConsole && !wroteLobbyB)
                     {
                         outLines.Add("lobbyb=" + lobbyB);
-                        wrote = true;
+                        wroteLobbyB = true;
                     }
                     if (inClientEdit)
                     {
@@ -667,7 +667,7 @@ namespace BridaTec.Launcher
                     if (inConsole && key.Equals("lobbyb", StringComparison.OrdinalIgnoreCase))
                     {
                         outLines.Add("lobbyb=" + lobbyB);
-                        wrote = true;
+                        wroteLobbyB = true;
                         continue;
                     }
                     // Inside [clientedit], the first line of a managed key is rewritten in place
@@ -688,10 +688,10 @@ namespace BridaTec.Launcher
                 outLines.Add(line);
             }
 
-            if (inConsole && !wrote)
+            if (inConsole && !wroteLobbyB)
             {
                 outLines.Add("lobbyb=" + lobbyB);
-                wrote = true;
+                wroteLobbyB = true;
             }
             if (inClientEdit)
             {
@@ -699,7 +699,7 @@ namespace BridaTec.Launcher
             }
             // No [console] section existed, so a new one holding only lobbyb is appended at the
             // end.
-            if (!wrote)
+            if (!wroteLobbyB)
             {
                 outLines.Add("[console]");
                 outLines.Add("lobbyb=" + lobbyB);

@@ -356,12 +356,12 @@ namespace BridaTec.Launcher
                 {
                     // Fetch the player's active theme before the base sync
                     // so only the selected theme's files are downloaded.
-                    string cnUser = _loggedInUser ?? _username.Box.Text.Trim();
-                    string cnPass = _loggedInUser != null ? _loggedInPassword : _password.Box.Text;
-                    if (!string.IsNullOrEmpty(cnUser) && !string.IsNullOrEmpty(cnPass))
+                    string username = _loggedInUser ?? _username.Box.Text.Trim();
+                    string password = _loggedInUser != null ? _loggedInPassword : _password.Box.Text;
+                    if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                     {
                         prefetched = await new ClientEditSync(_clientEdit.SiteBaseUri, _gameDir, _clientEdit.PacksBaseUri)
-                            .FetchChoiceAsync(cnUser, cnPass);
+                            .FetchChoiceAsync(username, password);
                         theme = prefetched.EffectiveDownloadTheme;
                     }
                     else

@@ -191,8 +191,8 @@ namespace BridaTec.Launcher
 
                 SizeF titleSize = g.MeasureString(_info.Title, _titleFont, 1000, fmt);
                 float titleX = (ClientSize.Width - titleSize.Width) / 2f;
-                using (SolidBrush sh = new SolidBrush(TitleRed))
-                    g.DrawString(_info.Title, _titleFont, sh, titleX, 78f, fmt);
+                using (SolidBrush brush = new SolidBrush(TitleRed))
+                    g.DrawString(_info.Title, _titleFont, brush, titleX, 78f, fmt);
 
                 // "S4R-xxxx · TOKEN · timestamp": coral code, warm meta.
                 string codeText = _info.Code;
@@ -207,10 +207,10 @@ namespace BridaTec.Launcher
                 // codeX = (560 − 400) / 2 = 80, with meta starting at 200.
                 float codeX = (ClientSize.Width - (codeSize.Width + metaSize.Width)) / 2f;
                 float codeY = 108f;
-                using (SolidBrush sh = new SolidBrush(CodeCoral))
-                    g.DrawString(codeText, _codeFont, sh, codeX, codeY, fmt);
-                using (SolidBrush sh = new SolidBrush(MetaWarm))
-                    g.DrawString(metaText, _metaFont, sh, codeX + codeSize.Width, codeY, fmt);
+                using (SolidBrush brush = new SolidBrush(CodeCoral))
+                    g.DrawString(codeText, _codeFont, brush, codeX, codeY, fmt);
+                using (SolidBrush brush = new SolidBrush(MetaWarm))
+                    g.DrawString(metaText, _metaFont, brush, codeX + codeSize.Width, codeY, fmt);
             }
         }
 
